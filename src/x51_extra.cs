@@ -94,6 +94,7 @@ namespace x51_tools
             if (!proc.HasExited)
                 return false;
             
+            proc.WaitForExit();
             is_running = false;
             return true;
         }
