@@ -51,15 +51,21 @@ namespace x51_tools
         [Fact]
         public void ExecuteFile_hands_back_lines_while_running_in_order()
         {
+            string folder = NewFolder();
             X51Compiler compiler = new X51Compiler();
 
-            compiler.ExecuteFile("/bin/sh", "-c \"for i in 1 2 3 4 5 6; do echo $i; sleep 0.1; done\"", ".");
+            compiler.ExecuteFile("/bin/sh", "-c \"echo 1; echo 2; while [ ! -e go ]; do sleep 0.1; done; echo 3\"", folder);
             string first = "";
-            while (first == "" && !compiler.Finished())
+            for (int i = 0; i < 1000 && first == ""; i++)
+            {
                 first = compiler.GetOutputString();
+                Thread.Sleep(10);
+            }
 
             Assert.Equal("1", first);
-            Assert.Equal(new[] { "2", "3", "4", "5", "6" }, ReadAll(compiler)[0]);
+            Assert.False(compiler.Finished());
+            File.WriteAllText(Path.Combine(folder, "go"), "");
+            Assert.Equal(new[] { "2", "3" }, ReadAll(compiler)[0]);
         }
 
         [Fact]
