@@ -4,6 +4,7 @@ namespace x51_tools
     using System.Collections.Generic;
     using System.Text;
     using System.Diagnostics;
+    using System.Runtime.CompilerServices;
 
     public class X51Compiler
     {
@@ -99,6 +100,7 @@ namespace x51_tools
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string GetOutputString()
         {
             if (is_running)
@@ -125,6 +127,7 @@ namespace x51_tools
                 }
             }
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string GetErrorString()
         {
             if (is_running)
@@ -152,6 +155,7 @@ namespace x51_tools
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void OutputRedirect(object sender, DataReceivedEventArgs content)
         {
             if (String.IsNullOrWhiteSpace(content.Data))
@@ -163,6 +167,7 @@ namespace x51_tools
             output_buffer[1 - cur_output_idx].Add(content.Data);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void ErrorRedirect(object sender, DataReceivedEventArgs content)
         {
             if (String.IsNullOrWhiteSpace(content.Data))

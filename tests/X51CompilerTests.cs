@@ -2,6 +2,7 @@ namespace x51_tools
 {
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Text;
     using System.Threading;
     using Xunit;
@@ -46,6 +47,25 @@ namespace x51_tools
 
             Assert.Equal(new[] { "第一行", "second", "第三行" }, lines[0]);
             Assert.Contains("no-such-file", Assert.Single(lines[1]));
+        }
+
+        [Fact]
+        public void ExecuteFile_loses_no_line_read_while_written()
+        {
+            // Lines are read as fast as they are written, for a few runs, as a race shows itself only at times.
+            for (int run = 0; run < 20; run++)
+            {
+                X51Compiler compiler = new X51Compiler();
+                compiler.ExecuteFile("/usr/bin/seq", "10000", NewFolder());
+                List<string> lines = new List<string>();
+                string line;
+                while (!compiler.Finished())
+                    if ((line = compiler.GetOutputString()) != "")
+                        lines.Add(line);
+                lines.AddRange(ReadAll(compiler)[0]);
+
+                Assert.Equal(Enumerable.Range(1, 10000).Select(i => i.ToString()), lines);
+            }
         }
 
         [Fact]
