@@ -53,10 +53,11 @@ namespace x51_tools
         public void ExecuteFile_loses_no_line_read_while_written()
         {
             // Lines are read as fast as they are written, for a few runs, as a race shows itself only at times.
+            string folder = NewFolder();
             for (int run = 0; run < 20; run++)
             {
                 X51Compiler compiler = new X51Compiler();
-                compiler.ExecuteFile("/usr/bin/seq", "10000", NewFolder());
+                compiler.ExecuteFile("/usr/bin/seq", "10000", folder);
                 List<string> lines = new List<string>();
                 string line;
                 while (!compiler.Finished())
