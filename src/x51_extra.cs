@@ -44,8 +44,8 @@ namespace x51_tools
             proc.StartInfo.CreateNoWindow = true;
             proc.StartInfo.Verb = "runas";
             proc.EnableRaisingEvents = true;
-            proc.ErrorDataReceived += new DataReceivedEventHandler(ErrorRedirect);
-            proc.OutputDataReceived += new DataReceivedEventHandler(OutputRedirect);
+            proc.ErrorDataReceived += ErrorRedirect;
+            proc.OutputDataReceived += OutputRedirect;
 
             proc.Start();
             proc.BeginErrorReadLine();
@@ -70,8 +70,8 @@ namespace x51_tools
                     CreateNoWindow = true
                 }
             };
-            proc.ErrorDataReceived += new DataReceivedEventHandler(ErrorRedirect);
-            proc.OutputDataReceived += new DataReceivedEventHandler(OutputRedirect);
+            proc.ErrorDataReceived += ErrorRedirect;
+            proc.OutputDataReceived += OutputRedirect;
 
             proc.Start();
             proc.BeginErrorReadLine();
